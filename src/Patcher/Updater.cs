@@ -76,7 +76,7 @@ public sealed class Updater(InstallLayout layout, RepositoryClient repository)
 		long applied = 0, toApply = work.Sum(w => w.Missing.Sum(m => (long)m.Chunk.Size));
 		foreach (var (file, missing) in work)
 		{
-			var path = Path.Combine(layout.GameDirectory, file.Path);
+			var path = FullPath(file);
 			if (missing.Count == 0 && Matches(file)) continue;   // untouched
 			Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 			using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
@@ -95,8 +95,10 @@ public sealed class Updater(InstallLayout layout, RepositoryClient repository)
 		Directory.Delete(CacheDirectory, true);
 	}
 
+	string FullPath(ManifestFile file) => Path.Combine(layout.GameDirectory, file.Path);
+
 	bool Matches(ManifestFile file) =>
-		new FileInfo(Path.Combine(layout.GameDirectory, file.Path)) is { Exists: true } info && info.Length == file.Size;
+		new FileInfo(FullPath(file)) is { Exists: true } info && info.Length == file.Size;
 
 	string CachePath(ManifestChunk chunk) => Path.Combine(CacheDirectory, chunk.Hash);
 
@@ -113,7 +115,7 @@ public sealed class Updater(InstallLayout layout, RepositoryClient repository)
 			placed.Add((offset, chunk.Hash));
 			offset += chunk.Size;
 		}
-		var path = Path.Combine(layout.GameDirectory, file.Path);
+		var path = FullPath(file);
 		using var disk = trusted == null && File.Exists(path) ? File.OpenRead(path) : null;
 		var missing = new List<(ManifestChunk, long)>();
 		offset = 0;

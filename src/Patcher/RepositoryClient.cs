@@ -45,7 +45,7 @@ public sealed class RepositoryClient
 	}
 
 	/// <summary>Unreadable JSON becomes a message a player can read.</summary>
-	internal static T Parse<T>(byte[] json, string what)
+	static T Parse<T>(byte[] json, string what)
 	{
 		try
 		{

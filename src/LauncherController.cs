@@ -197,7 +197,9 @@ public sealed partial class LauncherController : ILauncherController, IDisposabl
             if (response.IsSuccessStatusCode)
             {
                 using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(_life.Token));
-                int? players = doc.RootElement.TryGetProperty("players", out var p) ? p.GetInt32() : null;
+                // A players value that is null or not a whole number leaves the count unknown.
+                int? players = doc.RootElement.TryGetProperty("players", out var p) && p.ValueKind == JsonValueKind.Number
+                    && p.TryGetInt32(out var n) ? n : null;
                 return (true, players);
             }
             using var key = await _http.GetAsync($"{server}/ro3emu/gate-key.pem", _life.Token);
@@ -523,6 +525,8 @@ public sealed partial class LauncherController : ILauncherController, IDisposabl
         // process that exited.
         if (ReferenceEquals(_game, game)) _game = null;
         game.Dispose();
+        // The newer client this launcher started is still running: its own exit reports the stop.
+        if (_game is { HasExited: false }) return;
         _gameRunningChanged(false);
         await CheckAsync();
     }

@@ -145,7 +145,8 @@ public sealed class Updater(InstallLayout layout, RepositoryClient repository)
 			using var gzip = new GZipStream(new MemoryStream(stored), CompressionMode.Decompress);
 			using var plain = new MemoryStream();
 			gzip.CopyTo(plain);
-			if (Hash(plain.ToArray()) == chunk.Hash) return plain.ToArray();
+			var bytes = plain.ToArray();
+			if (Hash(bytes) == chunk.Hash) return bytes;
 		}
 		catch (InvalidDataException) { }
 		throw new PatcherException($"A downloaded piece of {path} is damaged. Try again.");

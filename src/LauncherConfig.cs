@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -57,7 +56,7 @@ public sealed class LauncherConfig
 	/// </summary>
 	[JsonIgnore]
 	public string RepositoryUrl =>
-		string.IsNullOrWhiteSpace(Repository) ? "http://localhost:8790/" : Repository!;
+		string.IsNullOrWhiteSpace(Repository) ? "http://localhost:8790/" : Repository;
 
 	/// <summary>Prefers an external <c>launcher.json</c> beside the exe.
 	/// Otherwise falls back to the embedded default. A file that can't be

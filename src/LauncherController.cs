@@ -578,11 +578,11 @@ public sealed partial class LauncherController : ILauncherController, IDisposabl
     private void CreateShortcuts(bool desktop, bool startMenu)
     {
         // Create returns the failures; an empty list means every requested shortcut was made.
-        var made = (desktop || startMenu) ? Shortcuts.Create(_exePath, _config.ServerName, desktop, startMenu) : [];
+        var failures = (desktop || startMenu) ? Shortcuts.Create(_exePath, _config.ServerName, desktop, startMenu) : [];
         // Marked as asked even on failure or refusal, so the prompt is not shown again.
         _settings.ShortcutsAsked = true;
         _settings.Save();
-        _post(new { type = "shortcuts", state = made.Count == 0 ? "done" : "error", any = desktop || startMenu, why = made });
+        _post(new { type = "shortcuts", state = failures.Count == 0 ? "done" : "error", any = desktop || startMenu, why = failures });
     }
 
     public void Dispose()

@@ -294,7 +294,7 @@ public sealed partial class LauncherController : ILauncherController, IDisposabl
 
             // If this returns true the launcher is being replaced and the app is shutting down, so
             // nothing else may be posted or checked after it.
-            if (await SelfUpdateAsync()) return;   // replacing and restarting the launcher
+            if (await SelfUpdateAsync()) return;
             RememberInstalledVersion();
 
             if (check.Installed == null)
@@ -544,7 +544,7 @@ public sealed partial class LauncherController : ILauncherController, IDisposabl
             try
             {
                 // _game was already counted above without a path check, so don't count it twice.
-                if (_game != null && candidate.Id == _game.Id) continue;   // counted above
+                if (_game != null && candidate.Id == _game.Id) continue;
                 // MainModule can throw for processes we may not inspect or that have just exited.
                 // Those are skipped and not counted.
                 if (string.Equals(candidate.MainModule?.FileName, ours, StringComparison.OrdinalIgnoreCase)) count++;
